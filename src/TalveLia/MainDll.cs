@@ -32,7 +32,7 @@ namespace TalveLia
             return true;
         }
         #region LICENCE
-        static bool getStatus()
+        public static bool getStatus()
         {
             try
             {
@@ -53,7 +53,7 @@ namespace TalveLia
         }
 
         [return: MarshalAs(UnmanagedType.LPTStr)]
-        static string getAccessKey()
+        public static string getAccessKey()
         {
             return AccessKey;
         }
@@ -65,7 +65,7 @@ namespace TalveLia
             public string trial { get; set; }
 
         }
-        static int License([MarshalAsAttribute(UnmanagedType.LPTStr)] string AccountName, bool showInfo)
+        public static int License([MarshalAsAttribute(UnmanagedType.LPTStr)] string AccountName, bool showInfo)
         {
             lastCheck = DateTime.Now;
             bool isPP = false;
