@@ -84,7 +84,7 @@ namespace TalveLia
 
                 using (WebClient client = new WebClient())
                 {
-                    string result = client.DownloadString("https://licensing.example/licence/?acc=" + Uri.EscapeDataString(AccountName ?? "") + "&cn=" + ProductName + "&hwid=" + Uri.EscapeDataString(HWID));
+                    string result = client.DownloadString((Environment.GetEnvironmentVariable("TALVELIA_LICENCE_URL") ?? "https://licensing.example/licence/") + "?acc=" + Uri.EscapeDataString(AccountName ?? "") + "&cn=" + ProductName + "&hwid=" + Uri.EscapeDataString(HWID));
                     ResponseJSON res = JsonConvert.DeserializeObject<ResponseJSON>(result);
                     string url = res.url;
                     int trial = Convert.ToInt32(res.trial);
