@@ -1,4 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
 using TalveLia;
 using Xunit;
 
@@ -32,6 +39,77 @@ namespace TalveLia.Tests
             MainDll.initek();
             Type type = Type.GetType(JsonConvertName);
             AppDomain.CurrentDomain.SetData("after", type == null ? null : type.Assembly.Location);
+        }
+
+        [Fact]
+        public void LicenseRefusedByTheServerShowsTheExpiryDialogAndGivesMinusOne()
+        {
+            MainDll.initek();
+            string prefix = "http://127.0.0.1:" + FreePort() + "/licence/";
+            Process server = Process.Start(new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LicenceServer.exe"), prefix) { UseShellExecute = false, RedirectStandardOutput = true });
+            try
+            {
+                server.StandardOutput.ReadLine(); // listening
+                Environment.SetEnvironmentVariable("TALVELIA_LICENCE_URL", prefix);
+                List<string> pressed = new List<string>();
+                using (Answer("No", pressed))
+                {
+                    Assert.Equal(-1, MainDll.License("tester", true));
+                }
+                Assert.Equal(new[] { "No" }, pressed);
+                Assert.False(MainDll.getStatus());
+                Assert.Equal("", MainDll.getAccessKey());
+                Assert.StartsWith("acc=tester cn=CUMULATIVEVOLUME hwid=", server.StandardOutput.ReadLine());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TALVELIA_LICENCE_URL", null);
+                server.Kill();
+            }
+        }
+
+        [Fact]
+        public void LicenseShowsTheErrorAndGivesMinusOneWhenTheServerIsUnreachable()
+        {
+            MainDll.initek();
+            Environment.SetEnvironmentVariable("TALVELIA_LICENCE_URL", "http://127.0.0.1:" + FreePort() + "/licence/");
+            try
+            {
+                List<string> pressed = new List<string>();
+                using (Answer("OK", pressed))
+                {
+                    Assert.Equal(-1, MainDll.License("tester", true));
+                }
+                Assert.Equal(new[] { "OK" }, pressed);
+            }
+            finally { Environment.SetEnvironmentVariable("TALVELIA_LICENCE_URL", null); }
+        }
+
+        static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        // Answers the dialog that License shows: a timer on the test's thread ticks inside the dialog's modal loop
+        // and presses the named button, or closes a dialog that has none, so that the test fails instead of waiting.
+        static Timer Answer(string button, List<string> pressed)
+        {
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += delegate
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    Button found = form.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
+                    pressed.Add(found == null ? form.Text : button);
+                    if (found != null) { found.PerformClick(); } else { form.Close(); }
+                }
+            };
+            timer.Start();
+            return timer;
         }
 
         [Fact]
