@@ -181,14 +181,14 @@ namespace TalveLia
         public static double getValue(int lp, double H, double L, double O, double C)
         {
             if (!isLicenceOk) { return 0.0; }
-            if (lp == (int)1) { return C; }
-            if (lp == (int)2) { return C; }
-            if (lp == (int)3) { return C; }
-            if (lp == (int)4) { return C; }
-            if (lp == (int)5) { return H; }
-            if (lp == (int)6) { return L; }
-            if (lp == (int)7) { return C; }
-            if (lp == (int)8) { return 0.0; }
+            if (lp == 1) { return C; }
+            if (lp == 2) { return C; }
+            if (lp == 3) { return C; }
+            if (lp == 4) { return C; }
+            if (lp == 5) { return H; }
+            if (lp == 6) { return L; }
+            if (lp == 7) { return C; }
+            if (lp == 8) { return 0.0; }
             return 0.0;
         }
 
