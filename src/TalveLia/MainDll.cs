@@ -194,10 +194,9 @@ namespace TalveLia
 
         public static string RemoveWhitespace(string input)
         {
-            char[] inArr = input.ToCharArray();
             string tmpStr = "";
 
-            foreach( char i in inArr)
+            foreach( char i in input)
             {
                   if (!Char.IsWhiteSpace(i))
                 {
