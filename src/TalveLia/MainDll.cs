@@ -196,11 +196,11 @@ namespace TalveLia
         {
             string tmpStr = "";
 
-            foreach( char i in input)
+            foreach( char c in input)
             {
-                  if (!Char.IsWhiteSpace(i))
+                if (!Char.IsWhiteSpace(c))
                 {
-                    tmpStr += i;
+                    tmpStr += c;
                 }
             }
 
